@@ -23,6 +23,17 @@ namespace DVBLinkChannelSync
         private string _keywords;
         private string _title;
 
+        // Command ids of the page model's requests and of the replies it reads.
+        public const UInt16 CMD_ERROR_SUCCESS = (UInt16)Constants.EExternalCommands.OK;
+        public const UInt16 CMD_SYNC_CHANNELS = (UInt16)Constants.EExternalCommands.SYNC;
+        public const UInt16 CMD_CLEAR_CHANNELS = (UInt16)Constants.EExternalCommands.CLEAR;
+        public const UInt16 CMD_GET_REC_SETTINGS = (UInt16)Constants.EExternalCommands.REC_IS_DEFAULT;
+        public const UInt16 CMD_SET_REC_AS_DEFAULT = (UInt16)Constants.EExternalCommands.REC_SET_DEFAULT;
+        public const UInt16 CMD_RESET_REC_DEFAULT = (UInt16)Constants.EExternalCommands.REC_RESET;
+        public const UInt16 CMD_PARENTAL_SETTINGS = (UInt16)Constants.EExternalCommands.PARENTAL_IS_LOCK;
+        public const UInt16 CMD_SET_PARENTAL_LOCK = (UInt16)Constants.EExternalCommands.PARENTAL_LOCK;
+        public const UInt16 CMD_CHECK_PIN_CODE = (UInt16)Constants.EExternalCommands.PARENTAL_UNLOCK;
+
         /// <summary>
         /// Every public read/write property becomes an XML element of the same name, so renaming
         /// one changes the message format.
