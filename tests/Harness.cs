@@ -49,6 +49,7 @@ namespace DVBLinkChannelSync.Tests
             Write("pin", "1234");
             if (epgRequest) Write("epg_channels_request", "");
             Program.Install(InstallPath, Root);
+            Localization.LoadLanguage();
             Program.SetUp(setup.Split('\n'));
             Host.MediaCenterEnvironment.DialogHandler = (text, buttons) =>
             {
