@@ -23,6 +23,7 @@ namespace DVBLinkChannelSync.Example
         public const string DataFolder = "/usr/share/DVBLogic/DVBLink2";
 
         private static readonly object _console = new object();
+        private static readonly object _print = new object();
         private static ClientAddin _client;
         private static XmlDocument _page;
         private static string _pageName;
@@ -141,15 +142,13 @@ namespace DVBLinkChannelSync.Example
 
         private static void Print(string text)
         {
-            Console.WriteLine(text);
+            lock (_print) { Console.WriteLine(text); }
         }
 
         /// <summary>Shows the dialog and takes its answer, a button's number or caption, from the next line.</summary>
         private static int AnswerDialog(string text, string[] buttons)
         {
-            Print("== Dialog: " + text.TrimEnd());
-            for (int i = 0; i < buttons.Length; i++)
-                Print("  " + (i + 1) + ". " + buttons[i]);
+            Print("== Dialog: " + text.TrimEnd() + string.Concat(buttons.Select((button, i) => Environment.NewLine + "  " + (i + 1) + ". " + button)));
             string answer = ReadLine();
             if (answer == null) return -1;
             int number;
@@ -167,17 +166,18 @@ namespace DVBLinkChannelSync.Example
                 _client = ((Application)properties["Application"]).ClientAddin;
                 _client.PropertyChanged += (sender, e) => Print("  (" + e.PropertyName + ": " + Bound(e.PropertyName) + ")");
             }
-            Print("== Page " + name);
+            List<string> lines = new List<string> { "== Page " + name };
             int item = 0;
             foreach (XmlElement element in page.DocumentElement.SelectNodes("//*[local-name()='Children']/*"))
             {
                 if (element.LocalName == "Text")
-                    Print("  " + Bound(element.GetAttribute("Content")));
+                    lines.Add("  " + Bound(element.GetAttribute("Content")));
                 else if (element.LocalName == "RepeatItem")
-                    Print("  " + ++item + ". " + Bound(element.GetAttribute("Caption")));
+                    lines.Add("  " + ++item + ". " + Bound(element.GetAttribute("Caption")));
                 else if (element.LocalName == "SecureEditBox")
-                    Print("  PIN: type it and Enter");
+                    lines.Add("  PIN: type it and Enter");
             }
+            Print(string.Join(Environment.NewLine, lines));
         }
 
         /// <summary>The value of a binding such as [Application.ClientAddin.AddinTitle].</summary>

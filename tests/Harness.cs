@@ -100,6 +100,17 @@ namespace DVBLinkChannelSync.Tests
             Until(() => File.Exists(pipe));
         }
 
+        /// <summary>News 24 with two programmes, the service started, a sync sent and the guide update waited for.</summary>
+        public void StartWithGuide()
+        {
+            Write("epg/11778000.id", "news24");
+            Write("epg/11778000.xml", Guide("Morning News", "World Report"));
+            StartService();
+            int indexed = WDSHelper.Notifications;
+            Send(Constants.EExternalCommands.SYNC);
+            Until(() => WDSHelper.Notifications > indexed);
+        }
+
         public void OpenPages()
         {
             _command = Program.Load(Host, "Command");

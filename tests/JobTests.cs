@@ -5,7 +5,6 @@ using System.Threading;
 using System.Xml;
 using DVBLinkChannelSync;
 using DVBLinkChannelSync.Example;
-using Microsoft.MediaCenter.Store;
 using Microsoft.MediaCenter.TV.Scanning;
 using Xunit;
 using Cmd = DVBLinkChannelSync.Constants.EExternalCommands;
@@ -188,13 +187,8 @@ namespace DVBLinkChannelSync.Tests
         {
             using (Harness h = new Harness())
             {
-                Harness.Write("epg/11778000.id", "news24");
-                Harness.Write("epg/11778000.xml", Harness.Guide("Morning News", "World Report"));
                 Harness.Write("epg/12187000.id", "Listings A::Film One::mcepg");
-                h.StartService();
-                int indexed = WDSHelper.Notifications;
-                Harness.Send(Cmd.SYNC);
-                Harness.Until(() => WDSHelper.Notifications > indexed);
+                h.StartWithGuide();
 
                 Microsoft.MediaCenter.Guide.MergedChannel news = Harness.GuideChannel("News 24");
                 Assert.Equal(new[] { "Morning News", "World Report" }, news.PrimaryChannel.Service.ScheduleEntries.Select(e => e.Program.Title));
@@ -235,12 +229,7 @@ namespace DVBLinkChannelSync.Tests
         {
             using (Harness h = new Harness())
             {
-                Harness.Write("epg/11778000.id", "news24");
-                Harness.Write("epg/11778000.xml", Harness.Guide("Morning News", "World Report"));
-                h.StartService();
-                int indexed = WDSHelper.Notifications;
-                Harness.Send(Cmd.SYNC);
-                Harness.Until(() => WDSHelper.Notifications > indexed);
+                h.StartWithGuide();
 
                 Assert.Contains("<id>Listings A::Film One::mcepg</id>", Harness.Send(Cmd.WMIS_CHANNELS_GET_CMD).Message);
                 Assert.Equal("<dvblink_epg><channel><name>News 24</name><id>11778000</id></channel></dvblink_epg>",
@@ -256,12 +245,7 @@ namespace DVBLinkChannelSync.Tests
         {
             using (Harness h = new Harness())
             {
-                Harness.Write("epg/11778000.id", "news24");
-                Harness.Write("epg/11778000.xml", Harness.Guide("Morning News", "World Report"));
-                h.StartService();
-                int indexed = WDSHelper.Notifications;
-                Harness.Send(Cmd.SYNC);
-                Harness.Until(() => WDSHelper.Notifications > indexed);
+                h.StartWithGuide();
                 XmlDocument guide = Xml(Harness.Send(Cmd.CHANNEL_EPG_INFO_GET_CMD, r => r.Frequency = 11778000).Message);
                 long first = long.Parse(guide.SelectSingleNode("//program[@name='Morning News']/schedule_entry_id").InnerText);
                 long second = long.Parse(guide.SelectSingleNode("//program[@name='World Report']/schedule_entry_id").InnerText);

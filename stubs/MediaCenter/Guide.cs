@@ -189,13 +189,7 @@ namespace Microsoft.MediaCenter.Guide
 
         public SeriesInfo FindOrCreateSeriesInfo(string title, bool create)
         {
-            SeriesInfo series = this.FirstOrDefault(s => s.Title == title);
-            if (series == null && create)
-            {
-                series = new SeriesInfo { Title = title };
-                Store.Add(series);
-            }
-            return series;
+            return create ? FindOrCreate(s => s.Title == title, () => new SeriesInfo { Title = title }) : this.FirstOrDefault(s => s.Title == title);
         }
     }
 
@@ -210,13 +204,7 @@ namespace Microsoft.MediaCenter.Guide
 
         public Keyword FindOrCreate(string word)
         {
-            Keyword keyword = this.FirstOrDefault(k => k.Word == word);
-            if (keyword == null)
-            {
-                keyword = new Keyword { Word = word };
-                Store.Add(keyword);
-            }
-            return keyword;
+            return FindOrCreate(k => k.Word == word, () => new Keyword { Word = word });
         }
     }
 
@@ -231,13 +219,7 @@ namespace Microsoft.MediaCenter.Guide
 
         public Person FindOrCreate(string name)
         {
-            Person person = this.FirstOrDefault(p => p.Name == name);
-            if (person == null)
-            {
-                person = new Person { Name = name };
-                Store.Add(person);
-            }
-            return person;
+            return FindOrCreate(p => p.Name == name, () => new Person { Name = name });
         }
     }
 

@@ -221,6 +221,18 @@ namespace Microsoft.MediaCenter.Store
 
         public T First { get { return _source().FirstOrDefault(); } }
 
+        /// <summary>The first stored object that matches, else a new one that joins the store.</summary>
+        protected T FindOrCreate(Func<T, bool> match, Func<T> create)
+        {
+            T found = _source().FirstOrDefault(match);
+            if (found == null)
+            {
+                found = create();
+                Store.Add(found as StoredObject);
+            }
+            return found;
+        }
+
         public IEnumerator<T> GetEnumerator() { return _source().ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         public void Dispose() { }
