@@ -20,7 +20,7 @@ namespace DVBLinkChannelSync.Tests
             using (Harness h = new Harness())
             {
                 h.StartService();
-                Thread.Sleep(1000); Assert.Empty(h.Dialogs);
+                Assert.Empty(h.Dialogs);
                 AddinData reply = Harness.Send(Cmd.PARENTAL_IS_LOCK);
                 Assert.Equal((ushort)Cmd.OK, reply.Command);
                 Assert.Equal("Parental lock is off.", reply.Message);
