@@ -121,7 +121,7 @@ namespace DVBLinkChannelSync.Example
             }
         }
 
-        private static string RepositoryRoot()
+        public static string RepositoryRoot()
         {
             DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(folder.FullName, "stubs")))

@@ -23,7 +23,7 @@ namespace DVBLinkChannelSync.Tests
     /// </summary>
     public sealed class Harness : IDisposable
     {
-        public static readonly string Root = FindRoot();
+        public static readonly string Root = Program.RepositoryRoot();
         /// <summary>One install folder for the run: a native library, once loaded, stays bound to its folder.</summary>
         public static readonly string InstallPath = Path.Combine(Path.GetTempPath(), "tuner-server-tests");
 
@@ -145,13 +145,6 @@ namespace DVBLinkChannelSync.Tests
             HistoryOrientedPageSession.PageShown -= OnPage;
             if (_command != null) _command.Uninitialize();
             if (_service != null) _service.Uninitialize();
-        }
-
-        private static string FindRoot()
-        {
-            DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs"))) folder = folder.Parent;
-            return folder.FullName;
         }
     }
 }
