@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
@@ -951,10 +952,7 @@ namespace DVBLinkChannelSync
 
             try
             {
-                // Only the first source is searched; with no sources the index throws and the
-                // method returns false.
-                var dev = _dvblinkDevices[0];
-                foreach (var ch in dev.channels)
+                foreach (var ch in _dvblinkDevices.SelectMany(dev => dev.channels))
                 {
                     // The first channel with a matching frequency wins; later duplicates are never
                     // returned.

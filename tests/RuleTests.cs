@@ -62,6 +62,28 @@ namespace DVBLinkChannelSync.Tests
         }
 
         [Fact]
+        public void ChannelOnlyOnTheSecondTunerKeepsItsNameAndNumber()
+        {
+            using (new H(H.Sources(H.Source("Tuner 1", H.Channel("News 24", 11778000, 1, "")), H.Source("Tuner 2", H.Channel("Delta News", 11034000, 205, "delta")))))
+            {
+                MCConfigProvider provider = Provider();
+                Dictionary<string, int> deleted;
+                Sync(provider, out deleted);
+                H.Write("epg/11034000.id", "delta");
+                H.Write("epg/11034000.xml", H.Guide("Delta Evening"));
+                provider.UpdateEPGData(11034000);
+                string xml;
+                provider.GetChannelsByProgramKey("evening", out xml);
+                Assert.Equal("<dvblink_epg><channel><name>Delta News</name><id>11034000</id></channel></dvblink_epg>", xml);
+
+                H.Write("channels.xml", H.Sources(H.Source("Tuner 1", H.Channel("News 24", 11778000, 1, "")), H.Source("Tuner 2", H.Channel("Delta News 24", 11034000, 206, "delta"))));
+                Sync(provider, out deleted);
+                provider.UpdateMergedChannelParam(11034000);
+                Assert.Equal(206, H.GuideChannel("Delta News 24").Number);
+            }
+        }
+
+        [Fact]
         public void SyncFailsWithoutDevicesOrChannels()
         {
             using (new H(setup: "device Other"))
