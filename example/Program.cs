@@ -3,6 +3,7 @@
 // the add-in as a background service and as a command, shows its pages and dialogs on the console
 // and hands typed choices to the page model as the views do.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -28,6 +29,10 @@ namespace DVBLinkChannelSync.Example
         private static XmlDocument _page;
         private static string _pageName;
         private static HistoryOrientedPageSession _session;
+        /// <summary>True while the main loop waits for the next typed line.</summary>
+        private static volatile bool _mainLoopReads;
+        /// <summary>Where the main loop hands the next typed line while a dialog waits for it.</summary>
+        private static BlockingCollection<string> _pendingDialog;
 
         public static int Main(string[] args)
         {
@@ -43,8 +48,21 @@ namespace DVBLinkChannelSync.Example
             DVBLinkMCEAddin command = Load(host, "Command");
 
             string line;
+            _mainLoopReads = true;
             while ((line = ReadLine()) != null && line != "quit")
-                Choose(line.Trim());
+            {
+                BlockingCollection<string> pending = Interlocked.Exchange(ref _pendingDialog, null);
+                if (pending != null) pending.Add(line);
+                else
+                {
+                    _mainLoopReads = false;
+                    Choose(line.Trim());
+                    _mainLoopReads = true;
+                }
+            }
+            _mainLoopReads = false;
+            BlockingCollection<string> unanswered = Interlocked.Exchange(ref _pendingDialog, null);
+            if (unanswered != null) unanswered.Add(null);
 
             command.Uninitialize();
             service.Uninitialize();
@@ -145,11 +163,16 @@ namespace DVBLinkChannelSync.Example
             lock (_print) { Console.WriteLine(text); }
         }
 
-        /// <summary>Shows the dialog and takes its answer, a button's number or caption, from the next line.</summary>
+        /// <summary>
+        /// Shows the dialog and takes its answer, a button's number or caption, from the next line:
+        /// handed on by the main loop while it reads, else read here.
+        /// </summary>
         private static int AnswerDialog(string text, string[] buttons)
         {
+            BlockingCollection<string> pending = null;
+            if (_mainLoopReads) _pendingDialog = pending = new BlockingCollection<string>();
             Print("== Dialog: " + text.TrimEnd() + string.Concat(buttons.Select((button, i) => Environment.NewLine + "  " + (i + 1) + ". " + button)));
-            string answer = ReadLine();
+            string answer = pending == null ? ReadLine() : pending.Take();
             if (answer == null) return -1;
             int number;
             return int.TryParse(answer.Trim(), out number) ? number - 1 : Array.IndexOf(buttons, answer.Trim());
