@@ -97,7 +97,8 @@ namespace DVBLinkChannelSync.Example
         /// <summary>
         /// The media centre's state from the setup lines: an enabled device group with the main
         /// lineup, a satellite data set, the tuner devices (scanning in the background, as a new
-        /// device does) and the listings lineups with their channels.
+        /// device does) and the listings lineups with their channels, each with its service and
+        /// the programmes of the listings download.
         /// </summary>
         public static void SetUp(IEnumerable<string> lines)
         {
@@ -110,6 +111,7 @@ namespace DVBLinkChannelSync.Example
             Region region = new Region();
             store.Add(region);
             Lineup lineup = null;
+            Service service = null;
 
             foreach (string line in lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
@@ -131,7 +133,15 @@ namespace DVBLinkChannelSync.Example
                         break;
                     case "channel":
                         string[] channel = rest.Split(new[] { ' ' }, 2);
-                        lineup.AddChannel(new Channel { Number = int.Parse(channel[0]), CallSign = channel[1], ChannelType = ChannelType.Ota });
+                        service = new Service(channel[1], channel[1]);
+                        store.Add(service);
+                        lineup.AddChannel(new Channel { Number = int.Parse(channel[0]), CallSign = channel[1], ChannelType = ChannelType.Ota, Service = service });
+                        break;
+                    case "program":
+                        string[] program = rest.Split(new[] { ' ' }, 3);
+                        Microsoft.MediaCenter.Guide.Program show = new Microsoft.MediaCenter.Guide.Program { Title = program[2] };
+                        store.Add(show);
+                        store.Add(new ScheduleEntry(show, service, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(long.Parse(program[0])), TimeSpan.FromSeconds(long.Parse(program[1])), 1, 1));
                         break;
                     default:
                         throw new FormatException("Unknown setup line: " + line);

@@ -27,7 +27,9 @@ namespace DVBLinkChannelSync.Tests
         /// <summary>One install folder for the run: a native library, once loaded, stays bound to its folder.</summary>
         public static readonly string InstallPath = Path.Combine(Path.GetTempPath(), "tuner-server-tests");
 
-        public const string Setup = "device Tuner 1\ndevice Tuner 2\nlineup Listings A\nchannel 7 Film One\nchannel 9 Sport Two";
+        /// <summary>Film One of the listings has a programme an hour from now.</summary>
+        public static readonly string Setup = "device Tuner 1\ndevice Tuner 2\nlineup Listings A\nchannel 7 Film One\nprogram " +
+            ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + 3600) + " 3600 Film Night\nchannel 9 Sport Two";
 
         public readonly AddInHost Host = new AddInHost();
         public readonly List<string> Dialogs = new List<string>();
@@ -36,7 +38,7 @@ namespace DVBLinkChannelSync.Tests
         public ClientAddin Client;
         private DVBLinkMCEAddin _service, _command;
 
-        public Harness(string channels = null, string setup = Setup, bool epgRequest = true)
+        public Harness(string channels = null, string setup = null, bool epgRequest = true)
         {
             Util.DefaultObjectStore.Clear();
             Directory.CreateDirectory(Path.Combine(InstallPath, "epg"));
@@ -50,7 +52,7 @@ namespace DVBLinkChannelSync.Tests
             if (epgRequest) Write("epg_channels_request", "");
             Program.Install(InstallPath, Root);
             Localization.LoadLanguage();
-            Program.SetUp(setup.Split('\n'));
+            Program.SetUp((setup ?? Setup).Split('\n'));
             Host.MediaCenterEnvironment.DialogHandler = (text, buttons) =>
             {
                 lock (Dialogs)

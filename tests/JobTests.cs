@@ -229,12 +229,14 @@ namespace DVBLinkChannelSync.Tests
         {
             using (Harness h = new Harness())
             {
+                Harness.Write("epg/12187000.id", "Listings A::Film One::mcepg");
                 h.StartWithGuide();
 
                 Assert.Contains("<id>Listings A::Film One::mcepg</id>", Harness.Send(Cmd.WMIS_CHANNELS_GET_CMD).Message);
                 Assert.Equal("<dvblink_epg><channel><name>News 24</name><id>11778000</id></channel></dvblink_epg>",
                     Harness.Send(Cmd.CHANNELS_GET_BY_KEY_CMD, r => r.Keywords = "morning").Message);
                 Assert.Equal(new[] { "Morning News", "World Report" }, Programs(Harness.Send(Cmd.CHANNEL_EPG_INFO_GET_CMD, r => r.Frequency = 11778000).Message));
+                Assert.Equal(new[] { "Film Night" }, Programs(Harness.Send(Cmd.CHANNEL_EPG_INFO_GET_CMD, r => r.Frequency = 12187000).Message));
                 Assert.Equal(new[] { "World Report" }, Programs(Harness.Send(Cmd.CHANNEL_EPG_INFO_GET_BY_KEY_CMD, r => { r.Frequency = 11778000; r.Keywords = "REPORT"; }).Message));
                 Assert.Equal("<dvblink_epg />", Harness.Send(Cmd.RECORDINGS_GET_CMD).Message);
             }
