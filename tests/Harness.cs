@@ -27,9 +27,12 @@ namespace DVBLinkChannelSync.Tests
         /// <summary>One install folder for the run: a native library, once loaded, stays bound to its folder.</summary>
         public static readonly string InstallPath = Path.Combine(Path.GetTempPath(), "tuner-server-tests");
 
-        /// <summary>Film One of the listings has a programme an hour from now.</summary>
+        /// <summary>The start of the next hour, in seconds since 1970 UTC.</summary>
+        public static readonly long NextHour = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds / 3600 * 3600 + 3600;
+
+        /// <summary>Film One of the listings has a programme from the next hour on.</summary>
         public static readonly string Setup = "device Tuner 1\ndevice Tuner 2\nlineup Listings A\nchannel 7 Film One\nprogram " +
-            ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + 3600) + " 3600 Film Night\nchannel 9 Sport Two";
+            NextHour + " 3600 Film Night\nchannel 9 Sport Two";
 
         public readonly AddInHost Host = new AddInHost();
         public readonly List<string> Dialogs = new List<string>();
@@ -76,8 +79,7 @@ namespace DVBLinkChannelSync.Tests
         /// <summary>A guide in the server's dvblink_epg XML, programmes an hour apart from the next hour on.</summary>
         public static string Guide(params string[] titles)
         {
-            long start = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds / 3600 * 3600 + 3600;
-            return "<dvblink_epg>" + string.Concat(titles.Select((title, i) => "<program name=\"" + title + "\"><start_time>" + (start + i * 3600) +
+            return "<dvblink_epg>" + string.Concat(titles.Select((title, i) => "<program name=\"" + title + "\"><start_time>" + (NextHour + i * 3600) +
                 "</start_time><duration>3600</duration><short_desc>About " + title + "</short_desc><hdtv/></program>")) + "</dvblink_epg>";
         }
 
