@@ -99,13 +99,18 @@ namespace DVBLinkChannelSync
 						if (e.GetType().Equals(typeof(WaitHandleCannotBeOpenedException)))
 						{
 							// Creating it with initial ownership marks this process as the single
-							// server until CleanupSystem closes it.
-							_singleServerMutex = new Mutex(true, "Global\\DVBLinkAddin-{96D12884-FB97-40a0-9323-8D4DCB6BFDA4}" + GetPostfix(_host));
+							// server until CleanupSystem closes it. An instance that another one
+							// beat to creating it starts no server.
+							bool createdNew;
+							_singleServerMutex = new Mutex(true, "Global\\DVBLinkAddin-{96D12884-FB97-40a0-9323-8D4DCB6BFDA4}" + GetPostfix(_host), out createdNew);
 
-							_serverAddinMode = backgroundMode;
+							_serverAddinMode = backgroundMode && createdNew;
 
-							_serverAddin = new ServerAddin(_host);
-							_serverAddin.Start();
+							if (_serverAddinMode)
+							{
+								_serverAddin = new ServerAddin(_host);
+								_serverAddin.Start();
+							}
 						}
 					}
 				}
@@ -123,13 +128,17 @@ namespace DVBLinkChannelSync
 
 		public void CleanupSystem()
 		{
-			// Only the instance that created the mutex and started the server owns anything to
-			// release.
+			// Only the instance that created the mutex and started the server has a server to
+			// stop; any instance that holds the mutex releases it.
 			if (_serverAddinMode)
 			{
 				_singleServerMutex.Close();
 
 				_serverAddin.Stop();
+			}
+			else if (_singleServerMutex != null)
+			{
+				_singleServerMutex.Close();
 			}
 		}
 

@@ -60,10 +60,10 @@ namespace DVBLinkChannelSync
         private static extern int DisableChildProtection(byte[] lockCode);
 
         [DllImport("kernel32.dll")]
-        private static extern int LoadLibrary(string sName);
+        private static extern IntPtr LoadLibrary(string sName);
 
         [DllImport("kernel32.dll")]
-        private static extern int FreeLibrary(int h);
+        private static extern int FreeLibrary(IntPtr h);
 
         public static string GetDVBLinkRegistryPath()
         {
@@ -126,7 +126,7 @@ namespace DVBLinkChannelSync
         /// <summary>
         /// Zero means not loaded; Init and Term test it before FreeLibrary.
         /// </summary>
-        private int _hLib;
+        private IntPtr _hLib;
 
         #endregion Class members
 
@@ -582,7 +582,7 @@ namespace DVBLinkChannelSync
 		public ChannelInfoProvider()
 		{
 			_dvblinkDevices = new List<DVBLinkDeviceInfo>();
-			_hLib = 0;
+			_hLib = IntPtr.Zero;
 		}
 
 		/// <summary>
@@ -619,7 +619,7 @@ namespace DVBLinkChannelSync
 				// Loading by full path here is what lets the name-only imports resolve to this
 				// copy.
 				_hLib = LoadLibrary(path);
-				if (_hLib != 0)
+				if (_hLib != IntPtr.Zero)
 				{
 					ret = true;
 				}
@@ -632,7 +632,7 @@ namespace DVBLinkChannelSync
 			catch (Exception ex)
 			{
 				// Only reachable if an exception follows a successful load.
-				if (_hLib != 0)
+				if (_hLib != IntPtr.Zero)
 					FreeLibrary(_hLib);
 				_errorMsg = ex.ToString();
 				ret = false;
@@ -647,7 +647,7 @@ namespace DVBLinkChannelSync
 		public void Term()
 		{
 			// The handle is not reset to zero, so Term must run at most once per Init.
-			if (_hLib != 0)
+			if (_hLib != IntPtr.Zero)
 				FreeLibrary(_hLib);
 		}
 

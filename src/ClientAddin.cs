@@ -2,6 +2,7 @@ using System;
 
 
 
+using System.IO;
 using System.IO.Pipes;
 using System.Collections.Generic;
 
@@ -433,18 +434,18 @@ namespace DVBLinkChannelSync
                 pipeStream.Write(arr, 0, arr.Length);
                 pipeStream.Flush();
 
-                string resultData_str = String.Empty;
+                MemoryStream reply = new MemoryStream();
                 do
                 {
-                    // Each 1024-byte chunk is decoded whole, including unused zero bytes. A UTF-8
-                    // character split across chunks may decode wrongly.
+                    // Only the bytes read are kept, and the whole reply is decoded once, so a
+                    // UTF-8 character split across chunks stays whole.
                     arr = new byte[1024];
-                    pipeStream.Read(arr, 0, arr.Length);
-                    resultData_str += AddinDataMaker.UTF8ByteArrayToString(arr);
+                    reply.Write(arr, 0, pipeStream.Read(arr, 0, arr.Length));
                 }
                 while (!pipeStream.IsMessageComplete);
+                string resultData_str = AddinDataMaker.UTF8ByteArrayToString(reply.ToArray());
 
-                // Strips the zero padding left by the fixed-size buffers before deserializing.
+                // Strips any trailing NUL characters before deserializing.
                 resultData_str = resultData_str.TrimEnd(new char[] { '\0' });
 
                 resultData = AddinDataMaker.DeserializeObject(resultData_str, typeof(AddinData)) as AddinData;

@@ -35,6 +35,9 @@ namespace DVBLinkChannelSync
     public const string MCE_EPG_SOURCE_NAME = "mcepg";
     public const string EPG_SOURCE_IS_EMPTY = "empty";
 
+    // Media Center star rating: four stars, counted in half stars
+    public const int MCE_MAX_HALF_STARS = 8;
+
     // DVBLink AddIn Instance
     public const string DVBLINK_ADDIN_INSTANCE = @"Global\DVBLinkAddin-{96D12884-FB97-40a0-9323-8D4DCB6BFDA4}";
 

@@ -70,8 +70,10 @@ namespace DVBLinkChannelSync
                     throw new Exception();
                 }
 
-                _xmlDocument = new XmlDocument();
-                _xmlDocument.Load(lang_path);
+                // Loaded aside first, so a failed load keeps the previous document.
+                XmlDocument document = new XmlDocument();
+                document.Load(lang_path);
+                _xmlDocument = document;
 
                 res = true;
             }

@@ -392,9 +392,10 @@ namespace DVBLinkChannelSync
             bool res = true;
             try
             {
-                FileStream fs = new FileStream(mxfPath, FileMode.Open);
-
-                _objectStore.Import(fs, null);
+                using (FileStream fs = new FileStream(mxfPath, FileMode.Open))
+                {
+                    _objectStore.Import(fs, null);
+                }
             }
             catch (Exception)
             {
@@ -408,9 +409,11 @@ namespace DVBLinkChannelSync
             bool res = true;
             try
             {
-                System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(path);
-                MxfExporter.Export(_objectStore, xmlWriter, true);
-                xmlWriter.Close();
+                using (System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(path))
+                {
+                    MxfExporter.Export(_objectStore, xmlWriter, true);
+                    xmlWriter.Close();
+                }
             }
             catch (Exception)
             {

@@ -182,9 +182,8 @@ namespace DVBLinkChannelSync
                         using (Scheduler scheduler = new Scheduler(_objectStore, ScheduleConflictSource.Guide))
                         {
                             TimeSpan unixTS = TimeSpan.FromSeconds(startTime);
-                            // The epoch value is treated as local clock time and converted to UTC.
-                            // For example, startTime 3600 at UTC+1 gives 1970-01-01 00:00 UTC.
-                            DateTime dt1 = TimeZone.CurrentTimeZone.ToUniversalTime((new DateTime(1970, 1, 1).Add(unixTS)));
+                            // The epoch value is already UTC, as the store keeps its times.
+                            DateTime dt1 = new DateTime(1970, 1, 1).Add(unixTS);
 
                             // A null or empty title falls back to the localized manual-recording
                             // caption, so the request always has a name.
@@ -250,10 +249,9 @@ namespace DVBLinkChannelSync
                                 }
                                 else
                                 {
-                                    // ScheduledRecording is dereferenced here before the null test
-                                    // below, so a request without a scheduled recording throws and
-                                    // the whole call returns false.
-                                    requestedProgram.ScheduledRecording.RequestedProgram.Cancel(true, true);
+                                    // The requested programme is cancelled whether or not it has
+                                    // a scheduled recording yet.
+                                    requestedProgram.Cancel(true, true);
                                     if (requestedProgram.ScheduledRecording != null && requestedProgram.ScheduledRecording.State == RecordingState.Recording)
                                     {
                                         // Cancelling alone does not end a capture in progress, so
@@ -702,11 +700,10 @@ namespace DVBLinkChannelSync
                         using (ScheduleEntries entries = new ScheduleEntries(_objectStore))
                         {
                             DateTime unixTS = new DateTime(1970, 1, 1).Add(TimeSpan.FromSeconds(programItem.StartTime));
-                            // The stored epoch value is converted to local time here, whereas the
-                            // caller compared it unconverted. Duration comes from the difference,
-                            // so 3600 seconds stays one hour.
-                            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(unixTS);
-                            DateTime endTime = TimeZone.CurrentTimeZone.ToLocalTime(unixTS.AddSeconds(programItem.Duration));
+                            // The epoch value is stored unconverted, in UTC as the store keeps its
+                            // times and as the caller compared it.
+                            DateTime startTime = unixTS;
+                            DateTime endTime = unixTS.AddSeconds(programItem.Duration);
 
                             ScheduleEntry entry = new ScheduleEntry(
                                 program,
@@ -907,9 +904,9 @@ namespace DVBLinkChannelSync
             program.Year = programItem.Year;
             program.EpisodeNumber = programItem.EpisodeNum;
             program.SeasonNumber = programItem.SeasonNum;
-            // Integer division, for example 7/10 gives 0. A max of 0 is treated as 1 to avoid
-            // dividing by zero.
-            program.HalfStars = programItem.StarsNum / (programItem.StarsMaxNum != 0 ? programItem.StarsMaxNum : 1);
+            // Scaled to half stars, for example 7 of 10 gives 5 of 8. A max of 0 is treated as 1
+            // to avoid dividing by zero.
+            program.HalfStars = programItem.StarsNum * Constants.MCE_MAX_HALF_STARS / (programItem.StarsMaxNum != 0 ? programItem.StarsMaxNum : 1);
             program.IsAction = programItem.IsAction;
             program.HasAdult = programItem.IsAdult;
             program.IsComedy = programItem.IsComedy;

@@ -205,9 +205,17 @@ namespace DVBLinkChannelSync
             {
               // ProcessClientCommand closes this stream, so a new one must be created before
               // waiting again.
-              pipeStream.EndWaitForConnection(pipeConnection);
-              // Send Pipe processing
-              ProcessClientCommand(pipeStream, false);
+              try
+              {
+                pipeStream.EndWaitForConnection(pipeConnection);
+                // Send Pipe processing
+                ProcessClientCommand(pipeStream, false);
+              }
+              catch (Exception e)
+              {
+                // A client that hangs up, or a command that throws, ends only this connection.
+                ServerAddin.WriteToLog("Pipe command failed: " + e.Message);
+              }
               // Prepare Pipe to process next command
               pipeStream = new NamedPipeServerStream(Constants.DVBLINK_ADDIN_PIPE + Application.GetPostfix(_host),
                 PipeDirection.InOut,
@@ -337,6 +345,9 @@ namespace DVBLinkChannelSync
             break;
         }
       }
+
+      // The instance still waiting for a client is released with the loop.
+      pipeStream.Close();
     }
 
     /// <summary>
@@ -366,9 +377,17 @@ namespace DVBLinkChannelSync
         {
           case EInternalEvents.PIPE_CONNECTION_EVENT:
             {
-              pipeStream.EndWaitForConnection(pipeConnection);
-              // Send Pipe processing
-              ProcessClientCommand(pipeStream, true);
+              try
+              {
+                pipeStream.EndWaitForConnection(pipeConnection);
+                // Send Pipe processing
+                ProcessClientCommand(pipeStream, true);
+              }
+              catch (Exception e)
+              {
+                // A client that hangs up, or a command that throws, ends only this connection.
+                ServerAddin.WriteToLog("Pipe command failed: " + e.Message);
+              }
               // Prepare Pipe to process next command
               pipeStream = new NamedPipeServerStream(Constants.DVBLINK_ADDIN_PIPE + Application.GetPostfix(_host),
                 PipeDirection.InOut,
@@ -387,6 +406,9 @@ namespace DVBLinkChannelSync
             break;
         }
       }
+
+      // The instance still waiting for a client is released with the loop.
+      pipeStream.Close();
     }
 
     /// <summary>
@@ -397,23 +419,21 @@ namespace DVBLinkChannelSync
     {
       try
       {
-        string xmlData = string.Empty;
+        MemoryStream request = new MemoryStream();
         byte[] bytes;
 
         do
         {
-          // A new zeroed buffer each time, so the unused tail of a short read stays as NUL bytes.
-          // The bytes read are not counted, so the whole 1024-byte buffer is decoded and the
-          // padding is trimmed below.
+          // Only the bytes read are kept, and the whole request is decoded once below, so a
+          // multi-byte character split across two reads stays whole.
           bytes = new byte[1024];
 
-          pipeStream.Read(bytes, 0, bytes.Length);
-
-          xmlData += AddinDataMaker.UTF8ByteArrayToString(bytes);
+          request.Write(bytes, 0, pipeStream.Read(bytes, 0, bytes.Length));
         } while (!pipeStream.IsMessageComplete);
 
-        // Removes only the trailing NULs. A multi-byte character split across two reads would not
-        // decode cleanly.
+        string xmlData = AddinDataMaker.UTF8ByteArrayToString(request.ToArray());
+
+        // Removes only trailing NULs.
         xmlData = xmlData.TrimEnd('\0');
 
         AddinData addinData = null;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using DVBLinkChannelSync;
 using DVBLinkChannelSync.Example;
@@ -41,8 +43,14 @@ namespace DVBLinkChannelSync.Tests
         public ClientAddin Client;
         private DVBLinkMCEAddin _service, _command;
 
-        public Harness(string channels = null, string setup = null, bool epgRequest = true)
+        /// <summary>The local time zone the run began with.</summary>
+        private static readonly string MachineZone = Environment.GetEnvironmentVariable("TZ");
+        private readonly string _zone;
+
+        public Harness(string channels = null, string setup = null, bool epgRequest = true, string zone = null)
         {
+            _zone = zone;
+            if (zone != null) LocalZone(zone);
             Util.DefaultObjectStore.Clear();
             Directory.CreateDirectory(Path.Combine(InstallPath, "epg"));
             foreach (string file in Directory.GetFiles(InstallPath, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".dll")))
@@ -76,11 +84,19 @@ namespace DVBLinkChannelSync.Tests
                 "</number><subnumber>0</subnumber><epgchannelid>" + epgId + "</epgchannelid></channel>";
         }
 
-        /// <summary>A guide in the server's dvblink_epg XML, programmes an hour apart from the next hour on.</summary>
+        /// <summary>A guide in the server's dvblink_epg XML, programmes an hour apart from the next hour on, rated 7 of 10.</summary>
         public static string Guide(params string[] titles)
         {
             return "<dvblink_epg>" + string.Concat(titles.Select((title, i) => "<program name=\"" + title + "\"><start_time>" + (NextHour + i * 3600) +
-                "</start_time><duration>3600</duration><short_desc>About " + title + "</short_desc><hdtv/></program>")) + "</dvblink_epg>";
+                "</start_time><duration>3600</duration><short_desc>About " + title + "</short_desc><stars_num>7</stars_num><starsmax_num>10</starsmax_num><hdtv/></program>")) + "</dvblink_epg>";
+        }
+
+        /// <summary>The process's local time zone, as on a machine set to it (null: the machine's own).</summary>
+        private static void LocalZone(string zone)
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            typeof(TimeZone).GetField("currentTimeZone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         public static void Write(string name, string text) { File.WriteAllText(Path.Combine(InstallPath, name), text); }
@@ -148,7 +164,8 @@ namespace DVBLinkChannelSync.Tests
         {
             HistoryOrientedPageSession.PageShown -= OnPage;
             if (_command != null) _command.Uninitialize();
-            if (_service != null) _service.Uninitialize();
+            if (_zone != null) LocalZone(MachineZone);
+            if (_service != null) Assert.True(Task.Run(() => _service.Uninitialize()).Wait(15000), "the service did not stop");
         }
     }
 }

@@ -24,6 +24,13 @@ namespace DVBLinkChannelSync.Tests
                 AddinData reply = Harness.Send(Cmd.PARENTAL_IS_LOCK);
                 Assert.Equal((ushort)Cmd.OK, reply.Command);
                 Assert.Equal("Parental lock is off.", reply.Message);
+
+                // A client that hangs up before its request ends only its own connection.
+                Type client = typeof(AddinData).Assembly.GetType("System.IO.Pipes.NamedPipeClientStream");
+                object pipe = Activator.CreateInstance(client, Constants.DVBLINK_ADDIN_PIPE);
+                client.GetMethod("Connect").Invoke(pipe, new object[] { Constants.DVBLINK_ADDIN_PIPE_TIMEOUT_MS });
+                client.GetMethod("Close").Invoke(pipe, null);
+                Assert.Equal((ushort)Cmd.OK, Harness.Send(Cmd.PARENTAL_IS_LOCK).Command);
             }
         }
 
@@ -85,6 +92,18 @@ namespace DVBLinkChannelSync.Tests
                 File.Delete(Path.Combine(Harness.InstallPath, "channels.xml"));
                 h.Client.MainDialog("MainMenu", "Synchronize channels");
                 Assert.Equal("The tuner server's sources are not running.", h.LastDialog);
+            }
+
+            // A reply of several chunks with non-ASCII tuner names: the second name is one byte
+            // off the first, so one of the chunk ends falls inside a character.
+            string first = new string('\u00e9', 600), second = "x" + first;
+            using (Harness h = new Harness(Harness.Sources(Harness.Source(first, Harness.Channel("News 24", 11778000, 1, "news24")),
+                Harness.Source(second, Harness.Channel("News 24", 11778000, 1, "news24"))), "device " + first + "\ndevice " + second))
+            {
+                h.StartService();
+                h.OpenPages();
+                h.Client.MainDialog("MainMenu", "Synchronize channels");
+                Assert.Equal("Channels added:\n" + first + ": 1\n" + second + ": 1\n", h.LastDialog);
             }
         }
 
@@ -185,13 +204,16 @@ namespace DVBLinkChannelSync.Tests
         [Fact]
         public void GuideUpdateFillsTheJoinedChannels()
         {
-            using (Harness h = new Harness())
+            using (Harness h = new Harness(zone: "Asia/Tokyo"))
             {
                 Harness.Write("epg/12187000.id", "Listings A::Film One::mcepg");
                 h.StartWithGuide();
 
                 Microsoft.MediaCenter.Guide.MergedChannel news = Harness.GuideChannel("News 24");
                 Assert.Equal(new[] { "Morning News", "World Report" }, news.PrimaryChannel.Service.ScheduleEntries.Select(e => e.Program.Title));
+                Microsoft.MediaCenter.Guide.ScheduleEntry morning = news.PrimaryChannel.Service.ScheduleEntries.First();
+                Assert.Equal(new DateTime(1970, 1, 1).AddSeconds(Harness.NextHour), morning.StartTime);
+                Assert.Equal(5, morning.Program.HalfStars);
                 Assert.Equal(1, news.Number);
                 Microsoft.MediaCenter.Guide.MergedChannel film = Harness.GuideChannel("Film One");
                 Assert.Equal("Listings A", film.PrimaryChannel.Lineup.Name);
@@ -245,7 +267,7 @@ namespace DVBLinkChannelSync.Tests
         [Fact]
         public void ServerRecordingCommandsScheduleAndCancel()
         {
-            using (Harness h = new Harness())
+            using (Harness h = new Harness(zone: "Asia/Tokyo"))
             {
                 h.StartWithGuide();
                 XmlDocument guide = Xml(Harness.Send(Cmd.CHANNEL_EPG_INFO_GET_CMD, r => r.Frequency = 11778000).Message);
@@ -259,6 +281,7 @@ namespace DVBLinkChannelSync.Tests
                 Assert.Equal(new[] { "Morning News", "World Report", "Late show" }, Programs(recordings.OuterXml));
                 Assert.NotNull(recordings.SelectSingleNode("//program[@name='World Report']/schedule_entry_is_recurring_record"));
                 Assert.Equal("11778000", recordings.SelectSingleNode("//program[@name='Late show']/schedule_entry_channel_id").InnerText);
+                Assert.Equal("1893484800", recordings.SelectSingleNode("//program[@name='Late show']/start_time").InnerText);
 
                 Assert.Equal((ushort)Cmd.OK, Harness.Send(Cmd.CHANNEL_RECORDING_RESET_CMD, r => r.ScheduleEntryID = first).Command);
                 Assert.Equal(new[] { "World Report", "Late show" }, Programs(Harness.Send(Cmd.RECORDINGS_GET_CMD).Message));

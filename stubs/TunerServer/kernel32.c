@@ -4,13 +4,14 @@
  * small non-zero handle, 0 on failure.
  */
 #include <dlfcn.h>
+#include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 
 #define MAX_LIBRARIES 64
 static void *libraries[MAX_LIBRARIES + 1];
 
-int LoadLibrary(const char *name)
+intptr_t LoadLibrary(const char *name)
 {
     char *path = strdup(name);
     for (char *c = path; *c; c++)
@@ -20,7 +21,7 @@ int LoadLibrary(const char *name)
     free(path);
     if (!library)
         return 0;
-    for (int handle = 1; handle <= MAX_LIBRARIES; handle++)
+    for (intptr_t handle = 1; handle <= MAX_LIBRARIES; handle++)
         if (!libraries[handle]) {
             libraries[handle] = library;
             return handle;
@@ -29,7 +30,7 @@ int LoadLibrary(const char *name)
     return 0;
 }
 
-int FreeLibrary(int handle)
+int FreeLibrary(intptr_t handle)
 {
     if (handle < 1 || handle > MAX_LIBRARIES || !libraries[handle])
         return 0;
