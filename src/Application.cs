@@ -128,17 +128,16 @@ namespace DVBLinkChannelSync
 
 		public void CleanupSystem()
 		{
-			// Only the instance that created the mutex and started the server has a server to
-			// stop; any instance that holds the mutex releases it.
+			// Any instance that holds the mutex releases it; only the instance that created it
+			// and started the server has a server to stop.
+			if (_singleServerMutex != null)
+			{
+				_singleServerMutex.Close();
+			}
+
 			if (_serverAddinMode)
 			{
-				_singleServerMutex.Close();
-
 				_serverAddin.Stop();
-			}
-			else if (_singleServerMutex != null)
-			{
-				_singleServerMutex.Close();
 			}
 		}
 
