@@ -90,7 +90,7 @@ namespace DVBLinkChannelSync
 						// The global mutex is per machine; on extenders the user-name postfix
 						// makes it per user, so each extender session gets its own background
 						// service while the console shares one.
-						_singleServerMutex = Mutex.OpenExisting("Global\\DVBLinkAddin-{96D12884-FB97-40a0-9323-8D4DCB6BFDA4}" + GetPostfix(_host));
+						_singleServerMutex = Mutex.OpenExisting(Constants.DVBLINK_ADDIN_INSTANCE + GetPostfix(_host));
 					}
 					catch (Exception e)
 					{
@@ -102,7 +102,7 @@ namespace DVBLinkChannelSync
 							// server until CleanupSystem closes it. An instance that another one
 							// beat to creating it starts no server.
 							bool createdNew;
-							_singleServerMutex = new Mutex(true, "Global\\DVBLinkAddin-{96D12884-FB97-40a0-9323-8D4DCB6BFDA4}" + GetPostfix(_host), out createdNew);
+							_singleServerMutex = new Mutex(true, Constants.DVBLINK_ADDIN_INSTANCE + GetPostfix(_host), out createdNew);
 
 							_serverAddinMode = backgroundMode && createdNew;
 
@@ -122,7 +122,7 @@ namespace DVBLinkChannelSync
 			}
 			else
 			{
-				_host.MediaCenterEnvironment.Dialog("Unable to load language resource file", "", DialogButtons.Ok, 60, true);
+				_host.MediaCenterEnvironment.Dialog(Constants.LANGUAGE_FILE_ERROR, "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
 			}
 		}
 

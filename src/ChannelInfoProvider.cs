@@ -32,31 +32,31 @@ namespace DVBLinkChannelSync
         /// install path by Init before any of these is called, or the loader searches the default
         /// paths instead.
         /// </summary>
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int IsEPGChannelDataNeeded();
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int SendEPGChannelData(byte[] services);
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int GetChannelConfiguration(byte[] config_string, ref int buf_size);
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int GetChannelEPGInformation(int channelId, byte[] epgIdBuf, ref int epgIdBufLen, byte[] epgInfoBuf, ref int epgInfoBufLen);
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int SetDefaultRecorder(int reset);
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int IsDefaultRecorder();
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int IsChildProtectionEnabled();
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int EnableChildProtection();
 
-        [DllImport(@"MCConfigProvider.dll", CharSet = CharSet.Ansi)]
+        [DllImport(MC_CONFIG_PROVIDER_DLL_NAME, CharSet = CharSet.Ansi)]
         private static extern int DisableChildProtection(byte[] lockCode);
 
         [DllImport("kernel32.dll")]
@@ -302,7 +302,7 @@ namespace DVBLinkChannelSync
             }
             catch (Exception)
             {
-                _errorMsg = Localization.GetString("IDS_DVBLINK_INVALID_RESPONSE_MSG");
+                _errorMsg = Localization.GetString(Localization.IDS_DVBLINK_INVALID_RESPONSE_MSG);
                 ret = false;
             }
             return ret;
@@ -599,7 +599,7 @@ namespace DVBLinkChannelSync
 				string path = (string)Microsoft.Win32.Registry.GetValue(GetDVBLinkRegistryPath(), RKEY_DVB_LINK_VALUE_INSTALL_PATH, null);
 				if ((path == null) || (path.Length == 0))
 				{
-					_errorMsg = Localization.GetString("IDS_DVBLINK_KEY_NOT_FOUND_MSG");
+					_errorMsg = Localization.GetString(Localization.IDS_DVBLINK_KEY_NOT_FOUND_MSG);
 					ret = false;
 					return ret;
 				}
@@ -612,7 +612,7 @@ namespace DVBLinkChannelSync
 
 				if (File.Exists(path) == false)
 				{
-					_errorMsg = string.Format(Localization.GetString("IDS_DVBLINK_LIB_NOT_FOUND_MSG"), path);
+					_errorMsg = string.Format(Localization.GetString(Localization.IDS_DVBLINK_LIB_NOT_FOUND_MSG), path);
 					ret = false;
 					return ret;
 				}
@@ -625,7 +625,7 @@ namespace DVBLinkChannelSync
 				}
 				else
 				{
-					_errorMsg = string.Format(Localization.GetString("IDS_DVBLINK_LIB_LOAD_FAILED_MSG"), path);
+					_errorMsg = string.Format(Localization.GetString(Localization.IDS_DVBLINK_LIB_LOAD_FAILED_MSG), path);
 					ret = false;
 				}
 			}
@@ -682,7 +682,7 @@ namespace DVBLinkChannelSync
 				{
 					// A zero or negative code after the retry is taken to mean the server sources
 					// are not running.
-					_errorMsg = Localization.GetString("IDS_DVBLINK_SOURCES_NOT_RUNING_MSG");
+					_errorMsg = Localization.GetString(Localization.IDS_DVBLINK_SOURCES_NOT_RUNING_MSG);
 					ret = false;
 				}
 			}

@@ -223,7 +223,7 @@ namespace DVBLinkChannelSync
                         // result code.
                         if (addinDataResult.Message != String.Empty)
                         {
-                            MediaCenterEnvironment.Dialog(addinDataResult.Message, "", DialogButtons.Ok, 60, true);
+                            MediaCenterEnvironment.Dialog(addinDataResult.Message, "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -231,7 +231,7 @@ namespace DVBLinkChannelSync
                 {
                     // Asks for confirmation before clearing. Only Yes sends the command.
                     DialogResult result = MediaCenterEnvironment.Dialog(Localization.GetString(Localization.IDS_DVBLINK_BEFORE_REMOVE_CHANNELS_MSG),
-                           "", DialogButtons.No | DialogButtons.Yes, 60, true);
+                           "", DialogButtons.No | DialogButtons.Yes, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                     if (result == DialogResult.Yes)
                     {
                         AddinData addinData = new AddinData();
@@ -242,7 +242,7 @@ namespace DVBLinkChannelSync
                         {
                             if (addinDataResult.Message != String.Empty)
                             {
-                                MediaCenterEnvironment.Dialog(addinDataResult.Message, "", DialogButtons.Ok, 60, true);
+                                MediaCenterEnvironment.Dialog(addinDataResult.Message, "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                             }
                         }
                     }
@@ -264,7 +264,7 @@ namespace DVBLinkChannelSync
                         else
                         {
                             MediaCenterEnvironment.Dialog(addinDataResult.Message,
-                           "", DialogButtons.Ok, 60, true);
+                           "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -285,7 +285,7 @@ namespace DVBLinkChannelSync
                         else
                         {
                             MediaCenterEnvironment.Dialog(addinDataResult.Message,
-                           "", DialogButtons.Ok, 60, true);
+                           "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -308,7 +308,7 @@ namespace DVBLinkChannelSync
                         else
                         {
                             MediaCenterEnvironment.Dialog(addinDataResult.Message,
-                           "", DialogButtons.Ok, 60, true);
+                           "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -328,7 +328,7 @@ namespace DVBLinkChannelSync
                         else
                         {
                             MediaCenterEnvironment.Dialog(addinDataResult.Message,
-                           "", DialogButtons.Ok, 60, true);
+                           "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -351,7 +351,7 @@ namespace DVBLinkChannelSync
                         else
                         {
                             MediaCenterEnvironment.Dialog(addinDataResult.Message,
-                           "", DialogButtons.Ok, 60, true);
+                           "", DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                         }
                     }
                 }
@@ -424,9 +424,9 @@ namespace DVBLinkChannelSync
             {
                 // The pipe name depends on the host postfix, so it must match the name the server
                 // listens on.
-                pipeStream = new NamedPipeClientStream("dvblink-addin-pipe" + Application.GetPostfix(_host));
-                // Waits up to 10000 ms for the server before throwing TimeoutException.
-                pipeStream.Connect(10000);
+                pipeStream = new NamedPipeClientStream(Constants.DVBLINK_ADDIN_PIPE + Application.GetPostfix(_host));
+                // Waits up to the pipe timeout for the server before throwing TimeoutException.
+                pipeStream.Connect(Constants.DVBLINK_ADDIN_PIPE_TIMEOUT_MS);
                 // Message read mode is needed so IsMessageComplete marks where the reply ends.
                 pipeStream.ReadMode = PipeTransmissionMode.Message;
 
@@ -460,7 +460,7 @@ namespace DVBLinkChannelSync
             catch (Exception)
             {
                 MediaCenterEnvironment.Dialog(Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG), "",
-                    DialogButtons.Ok, 60, true);
+                    DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
                 res = false;
             }
             finally

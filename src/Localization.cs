@@ -115,7 +115,7 @@ namespace DVBLinkChannelSync
             {
                 string sDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 sDataPath += @"\DVBLogic\DVBLink2\";
-                string configFile = sDataPath + "server.ini";
+                string configFile = sDataPath + Constants.SETTINGS_FILE_NAME;
                 XmlDocument server_settings = new XmlDocument();
                 server_settings.Load(configFile);
                 XmlNode nodeSettins = server_settings.SelectSingleNode("server_settings");

@@ -188,13 +188,13 @@ namespace DVBLinkChannelSync
                             // A null or empty title falls back to the localized manual-recording
                             // caption, so the request always has a name.
                             if (string.IsNullOrEmpty(title))
-                                title = Localization.GetString("IDS_MANUAL_RECORDING");
+                                title = Localization.GetString(Localization.IDS_MANUAL_RECORDING);
 
                             ManualRequest manualRequest = scheduler.CreateManualRequest(dt1,
                                 new TimeSpan(duration * TimeSpan.TicksPerSecond),
                                 primaryChannel,
                                 title,
-                                Localization.GetString("IDS_MANUAL_RECORDING_EXT"),
+                                Localization.GetString(Localization.IDS_MANUAL_RECORDING_EXT),
                                 string.Empty,
                                 string.Empty,
                                 System.Globalization.CultureInfo.CurrentCulture.LCID,
@@ -292,7 +292,7 @@ namespace DVBLinkChannelSync
             try
             {
                 string[] params1 = epgChannelId.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
-                if (params1.Length == 3 && string.Compare("mcepg", params1[2], true) == 0)
+                if (params1.Length == Constants.MCE_EPG_CHANNEL_ID_PARTS && string.Compare(Constants.MCE_EPG_SOURCE_NAME, params1[2], true) == 0)
                 {
                     providerName = params1[0];
                     channelName = params1[1];

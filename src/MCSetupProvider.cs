@@ -628,8 +628,8 @@ namespace DVBLinkChannelSync
 
         public int GetBackgroundScanPeriod(long deviceId)
         {
-            // -1 means the device is missing or periodic scanning is turned off.
-            int period = -1;
+            // No period means the device is missing or periodic scanning is turned off.
+            int period = Constants.EPG_DISABLE_BACKGROUND_SCAN;
 
             Device device = _database.GetStoredObject<Device>(deviceId);
             if (device != null)
@@ -1098,7 +1098,7 @@ namespace DVBLinkChannelSync
             if (serviceUId.Target != null)
             {
                 Service service = serviceUId.Target as Service;
-                service.Affiliate.Description = "empty";
+                service.Affiliate.Description = Constants.EPG_SOURCE_IS_EMPTY;
                 service.Affiliate.Update();
                 serviceId = serviceUId.Target.Id;
             }
@@ -1135,13 +1135,13 @@ namespace DVBLinkChannelSync
             Affiliate affiliate = affiliateUId.Target as Affiliate;
             if (affiliate != null)
             {
-                affiliate.Description = "empty";
+                affiliate.Description = Constants.EPG_SOURCE_IS_EMPTY;
                 affiliateId = affiliate.Id;
             }
             else
             {
                 affiliate = new Affiliate();
-                affiliate.Description = "empty";
+                affiliate.Description = Constants.EPG_SOURCE_IS_EMPTY;
                 affiliate.Name = channelName;
                 _objectStore.Add(affiliate);
 

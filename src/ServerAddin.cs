@@ -444,7 +444,7 @@ namespace DVBLinkChannelSync
         {
           addinData = new AddinData();
           addinData.Command = (int)Constants.EExternalCommands.ERROR;
-          addinData.Message = Localization.GetString("IDS_DVBLINK_NOT_INSTALLED_MSG");
+          addinData.Message = Localization.GetString(Localization.IDS_DVBLINK_NOT_INSTALLED_MSG);
         }
         else
         {
@@ -481,7 +481,7 @@ namespace DVBLinkChannelSync
       if (null == pipeData)
       {
         resultData.Command = (int)Constants.EExternalCommands.ERROR;
-        resultData.Message = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+        resultData.Message = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
         return;
       }
@@ -715,7 +715,7 @@ namespace DVBLinkChannelSync
           break;
         default:
           resultData.Command = (int)Constants.EExternalCommands.ERROR;
-          resultData.Message = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+          resultData.Message = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
           break;
       }
     }
@@ -742,7 +742,7 @@ namespace DVBLinkChannelSync
         }
         else
         {
-          resultMsg = Localization.GetString("IDS_DVBLINK_NOT_DETECTED_CHANGES_MSG");
+          resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_DETECTED_CHANGES_MSG);
         }
       }
 
@@ -769,26 +769,26 @@ namespace DVBLinkChannelSync
 
         foreach (string name in addedChannels.Keys)
         {
-          str += string.Format(Localization.GetString("IDS_DVBLINK_CHANNELS_FOR_TUNER"), name, addedChannels[name]);
+          str += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, addedChannels[name]);
         }
 
         string str2 = string.Empty;
 
         foreach (string name in deletedChannels.Keys)
         {
-          str2 += string.Format(Localization.GetString("IDS_DVBLINK_CHANNELS_FOR_TUNER"), name, deletedChannels[name]);
+          str2 += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, deletedChannels[name]);
         }
 
         resultMsg = string.Empty;
 
         if (str != string.Empty)
         {
-          resultMsg += string.Format(Localization.GetString("IDS_DVBLINK_ADDED_CHANNELS_MSG"), str);
+          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_ADDED_CHANNELS_MSG), str);
         }
 
         if (str2 != string.Empty)
         {
-          resultMsg += string.Format(Localization.GetString("IDS_DVBLINK_DELETED_CHANNELS_MSG"), str2);
+          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_DELETED_CHANNELS_MSG), str2);
         }
 
         result = true;
@@ -814,7 +814,7 @@ namespace DVBLinkChannelSync
 
       if (true == _provider.DeleteChannels())
       {
-        resultMsg = Localization.GetString("IDS_DVBLINK_AFTER_REMOVE_CHANNELS_MSG");
+        resultMsg = Localization.GetString(Localization.IDS_DVBLINK_AFTER_REMOVE_CHANNELS_MSG);
       }
       else
       {
@@ -843,7 +843,7 @@ namespace DVBLinkChannelSync
       bool result = false;
       bool toSet = !isDefault;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       if (true == _provider.SetDefaultRecorder(toSet))
       {
@@ -860,11 +860,11 @@ namespace DVBLinkChannelSync
     {
       if (true == _provider.IsDefaultRecorder())
       {
-        resultMsg = Localization.GetString("IDS_MCE_USED_AS_DEFAULT_RECORDER_MSG");
+        resultMsg = Localization.GetString(Localization.IDS_MCE_USED_AS_DEFAULT_RECORDER_MSG);
       }
       else
       {
-        resultMsg = Localization.GetString("IDS_MCE_NOT_USED_AS_DEFAULT_RECORDER_MSG");
+        resultMsg = Localization.GetString(Localization.IDS_MCE_NOT_USED_AS_DEFAULT_RECORDER_MSG);
       }
 
       return true;
@@ -874,11 +874,11 @@ namespace DVBLinkChannelSync
     {
       if (true == _provider.IsParentalLockEnabled())
       {
-        resultMsg = Localization.GetString("IDS_PARENTAL_LOCK_IS_ENABLED_MSG");
+        resultMsg = Localization.GetString(Localization.IDS_PARENTAL_LOCK_IS_ENABLED_MSG);
       }
       else
       {
-        resultMsg = Localization.GetString("IDS_PARENTAL_LOCK_IS_DISABLED_MSG");
+        resultMsg = Localization.GetString(Localization.IDS_PARENTAL_LOCK_IS_DISABLED_MSG);
       }
 
       return true;
@@ -892,7 +892,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       if (true == isLock)
       {
@@ -909,7 +909,7 @@ namespace DVBLinkChannelSync
         }
         else
         {
-          resultMsg = Localization.GetString("IDS_PARENTAL_PINCODE_ERROR_MSG");
+          resultMsg = Localization.GetString(Localization.IDS_PARENTAL_PINCODE_ERROR_MSG);
         }
       }
 
@@ -920,7 +920,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -944,7 +944,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -968,7 +968,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -992,7 +992,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -1011,7 +1011,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -1030,7 +1030,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -1049,7 +1049,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -1073,7 +1073,7 @@ namespace DVBLinkChannelSync
     {
       bool result = false;
 
-      resultMsg = Localization.GetString("IDS_DVBLINK_NOT_RESPONSE_MSG");
+      resultMsg = Localization.GetString(Localization.IDS_DVBLINK_NOT_RESPONSE_MSG);
 
       try
       {
@@ -1103,14 +1103,14 @@ namespace DVBLinkChannelSync
       {
         object[] buttons = new object[] 
         { 
-          Localization.GetString("IDS_YES_BUTTON"), 
-          Localization.GetString("IDS_LATER_BUTTON")
+          Localization.GetString(Localization.IDS_YES_BUTTON), 
+          Localization.GetString(Localization.IDS_LATER_BUTTON)
         };
 
         // The result is cast straight to int and compared with the button ids in Constants. Custom
         // buttons are expected to return 100 and 101 in the order they are listed.
         int dialogResult = (int)MediaCenterEnvironment.Dialog(
-          Localization.GetString("IDS_DVBLINK_DETECTED_CHANGES_MSG"),
+          Localization.GetString(Localization.IDS_DVBLINK_DETECTED_CHANGES_MSG),
           string.Empty, buttons,
           Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true, null,
           delegate(DialogResult dialogResult2) { return; });
