@@ -70,8 +70,7 @@ namespace DVBLinkChannelSync
             string path = null;
             // IntPtr.Size is 8 in a 64-bit process and 4 in a 32-bit one, so the key follows the
             // process bitness, not the OS.
-            int size = IntPtr.Size;
-            if (size == 8)
+            if (IntPtr.Size == 8)
             {
                 path = RKEY_DVB_LINK_X64;
             }
@@ -956,7 +955,7 @@ namespace DVBLinkChannelSync
                 {
                     // The first channel with a matching frequency wins; later duplicates are never
                     // returned.
-                    if ((long)ch.channelFreq == frequency)
+                    if (ch.channelFreq == frequency)
                     {
                         channelName = ch.channelName;
                         channelNumber = ch.channelNum;
@@ -1008,7 +1007,7 @@ namespace DVBLinkChannelSync
 			try
 			{
 				// Any positive native result counts as success.
-				ret = (SetDefaultRecorder(reset ? 1 : 0) > 0) ? true : false;
+				ret = SetDefaultRecorder(reset ? 1 : 0) > 0;
 			}
 			catch
 			{
@@ -1026,7 +1025,7 @@ namespace DVBLinkChannelSync
 			bool ret = false;
 			try
 			{
-				ret = (IsDefaultRecorder() > 0) ? true : false;
+				ret = IsDefaultRecorder() > 0;
 			}
 			catch
 			{
@@ -1044,7 +1043,7 @@ namespace DVBLinkChannelSync
 			bool ret = false;
 			try
 			{
-				ret = (IsChildProtectionEnabled() > 0) ? true : false;
+				ret = IsChildProtectionEnabled() > 0;
 			}
 			catch
 			{
@@ -1061,7 +1060,7 @@ namespace DVBLinkChannelSync
 			bool ret = false;
 			try
 			{
-				ret = (EnableChildProtection() > 0) ? true : false;
+				ret = EnableChildProtection() > 0;
 			}
 			catch
 			{
@@ -1084,7 +1083,7 @@ namespace DVBLinkChannelSync
 				// at the end of the UTF-16 data.
 				lockCode += '\0'; // must be zero-terminated
 				byte[] bytedata = Encoding.Unicode.GetBytes(lockCode);
-				ret = (DisableChildProtection(bytedata) > 0) ? true : false;
+				ret = DisableChildProtection(bytedata) > 0;
 			}
 			catch
 			{

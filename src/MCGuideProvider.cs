@@ -181,16 +181,15 @@ namespace DVBLinkChannelSync
                     {
                         using (Scheduler scheduler = new Scheduler(_objectStore, ScheduleConflictSource.Guide))
                         {
-                            TimeSpan unixTS = TimeSpan.FromSeconds(startTime);
                             // The epoch value is already UTC, as the store keeps its times.
-                            DateTime dt1 = new DateTime(1970, 1, 1).Add(unixTS);
+                            DateTime start = new DateTime(1970, 1, 1).Add(TimeSpan.FromSeconds(startTime));
 
                             // A null or empty title falls back to the localized manual-recording
                             // caption, so the request always has a name.
                             if (string.IsNullOrEmpty(title))
                                 title = Localization.GetString(Localization.IDS_MANUAL_RECORDING);
 
-                            ManualRequest manualRequest = scheduler.CreateManualRequest(dt1,
+                            ManualRequest manualRequest = scheduler.CreateManualRequest(start,
                                 new TimeSpan(duration * TimeSpan.TicksPerSecond),
                                 primaryChannel,
                                 title,
@@ -443,14 +442,13 @@ namespace DVBLinkChannelSync
 
                 // The cutoff is 10 days before now, in UTC. Only entries wholly before it are
                 // removed.
-                DateTime dt1 = DateTime.Now.Subtract(new TimeSpan(TimeSpan.TicksPerDay * 10));
-                DateTime dt2 = dt1.ToUniversalTime();
+                DateTime cutoff = DateTime.Now.Subtract(new TimeSpan(TimeSpan.TicksPerDay * 10)).ToUniversalTime();
 
-                ScheduleEntry[] entries = service.GetScheduleEntriesBetween(DateTime.MinValue, dt2);
+                ScheduleEntry[] entries = service.GetScheduleEntriesBetween(DateTime.MinValue, cutoff);
                 List<ScheduleEntry> delEntries = new List<ScheduleEntry>();
                 foreach (ScheduleEntry entry in entries)
                 {
-                    if (entry.EndTime <= dt2)
+                    if (entry.EndTime <= cutoff)
                         delEntries.Add(entry);
                 }
 
@@ -464,7 +462,7 @@ namespace DVBLinkChannelSync
                     // UpdateScheduleEntry runs only for programmes after the cutoff. It succeeds
                     // only when the same programme key already exists with the same duration. On
                     // failure, overlapping entries are cleared and a fresh one is made.
-                    if (startTime > dt2 && !UpdateScheduleEntry(service, programItem, epgChannelId))
+                    if (startTime > cutoff && !UpdateScheduleEntry(service, programItem, epgChannelId))
                     {
                         DateTime endTime = startTime + TimeSpan.FromSeconds(programItem.Duration);
                         entries = service.GetScheduleEntriesBetween(startTime, endTime);
@@ -699,11 +697,10 @@ namespace DVBLinkChannelSync
 
                         using (ScheduleEntries entries = new ScheduleEntries(_objectStore))
                         {
-                            DateTime unixTS = new DateTime(1970, 1, 1).Add(TimeSpan.FromSeconds(programItem.StartTime));
                             // The epoch value is stored unconverted, in UTC as the store keeps its
                             // times and as the caller compared it.
-                            DateTime startTime = unixTS;
-                            DateTime endTime = unixTS.AddSeconds(programItem.Duration);
+                            DateTime startTime = new DateTime(1970, 1, 1).Add(TimeSpan.FromSeconds(programItem.StartTime));
+                            DateTime endTime = startTime.AddSeconds(programItem.Duration);
 
                             ScheduleEntry entry = new ScheduleEntry(
                                 program,
@@ -943,8 +940,7 @@ namespace DVBLinkChannelSync
             List<ScheduleEntryInfo> entries = new List<ScheduleEntryInfo>();
             try
             {
-                DateTime tsNow = DateTime.Now;
-                DateTime dtStart = tsNow.Subtract(new TimeSpan(TimeSpan.TicksPerDay * 10)).ToUniversalTime();
+                DateTime dtStart = DateTime.Now.Subtract(new TimeSpan(TimeSpan.TicksPerDay * 10)).ToUniversalTime();
                 ScheduleEntry[] scheduleEntries = service.GetScheduleEntriesBetween(dtStart, DateTime.MaxValue);
                 foreach (ScheduleEntry item in scheduleEntries)
                     entries.Add(CreateScheduleEntryInfo(item));

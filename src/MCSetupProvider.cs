@@ -1199,7 +1199,6 @@ namespace DVBLinkChannelSync
                 MergedLineup mainLineup = this._database.GetStoredObject<MergedLineup>(main_lineup_id);
                 if (mainLineup != null)
                 {
-                    UpdateDelegate secondaryUpdateDelegate = null;
                     Device device = this._database.GetStoredObject<Device>(deviceId);
                     if (device != null)
                     {
@@ -1228,14 +1227,10 @@ namespace DVBLinkChannelSync
                                 }
                                 if (device.ScannedLineup != null)
                                 {
-                                    if (secondaryUpdateDelegate == null)
+                                    device.ScannedLineup.Update(delegate
                                     {
-                                        secondaryUpdateDelegate = delegate
-                                        {
-                                            device.ScannedLineup.SecondaryProvider = mainLineup;
-                                        };
-                                    }
-                                    device.ScannedLineup.Update(secondaryUpdateDelegate);
+                                        device.ScannedLineup.SecondaryProvider = mainLineup;
+                                    });
                                 }
                                 device.Update();
                                 mainLineup.FullMerge(false);

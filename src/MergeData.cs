@@ -68,9 +68,6 @@ namespace DVBLinkChannelSync
                 XmlSerializer serializer = new XmlSerializer(obj.GetType());
                 XmlTextWriter w = new XmlTextWriter(s, Encoding.UTF8);
                 serializer.Serialize(w, obj);
-                // Reads back the same MemoryStream the writer was given; ToArray copies every byte
-                // written, whatever the current position.
-                s = w.BaseStream as MemoryStream;
                 // The bytes may begin with a UTF-8 byte order mark, which the decoder keeps as a
                 // leading character in the string.
                 outputString = UTF8ByteArrayToString(s.ToArray());
@@ -128,11 +125,7 @@ namespace DVBLinkChannelSync
                 XmlSerializer serializer = new XmlSerializer(type);
                 MemoryStream s = new MemoryStream(StringToUTF8ByteArray(xmlizedString));
 
-                XmlTextWriter w = new XmlTextWriter(s, Encoding.UTF8);
-                
-                // The cast picks the Stream overload so the serializer reads the bytes from
-                // position zero.
-                outputObject = serializer.Deserialize((Stream)s);
+                outputObject = serializer.Deserialize(s);
  
                 return outputObject;
             }

@@ -244,7 +244,7 @@ namespace DVBLinkChannelSync
 
               // With SEND_EPG_DATA_PERIOD_SEC = 10, guide data goes out at most once every 10
               // seconds. Starting from 0 means the first pass always sends.
-              if ((double)Constants.SEND_EPG_DATA_PERIOD_SEC <= epgTimeSpan.TotalSeconds)
+              if (Constants.SEND_EPG_DATA_PERIOD_SEC <= epgTimeSpan.TotalSeconds)
               {
                 if (true == _provider.SendEPGChannelDataToServer())
                 {
@@ -261,7 +261,7 @@ namespace DVBLinkChannelSync
 
               // After the viewer picks "Later", the scan is put off until 6 hours have passed
               // instead of 1. The log lines still appear every pass between those two marks.
-              if ((double)Constants.CHANNEL_SCAN_PERIOD_HOUR <= chanellScanTimeSpan.TotalHours)
+              if (Constants.CHANNEL_SCAN_PERIOD_HOUR <= chanellScanTimeSpan.TotalHours)
               {
                 ServerAddin.WriteToLog("Background channel scan...");
 
@@ -270,7 +270,7 @@ namespace DVBLinkChannelSync
                   BackgroundChannelScan();
                   _lastChannelScanTime = currentTicks;
                 }
-                else if ((double)Constants.LATER_CHANNEL_SCAN_PERIOD_HOUR <= chanellScanTimeSpan.TotalHours)
+                else if (Constants.LATER_CHANNEL_SCAN_PERIOD_HOUR <= chanellScanTimeSpan.TotalHours)
                 {
                   BackgroundChannelScan();
                   _lastChannelScanTime = currentTicks;
@@ -284,7 +284,7 @@ namespace DVBLinkChannelSync
 
               // Starting from 0, or after a manual sync or clear, this fires on the next pass. A
               // failed fetch leaves the time unchanged, so it is retried on every pass.
-              if ((double)Constants.UPDATE_MERGED_CHANNEL_PERIOD_HOUR <= updateMergedChannelsTimeSpan.TotalHours)
+              if (Constants.UPDATE_MERGED_CHANNEL_PERIOD_HOUR <= updateMergedChannelsTimeSpan.TotalHours)
               {
                 ServerAddin.WriteToLog("Get dvblink merged channels...");
 
