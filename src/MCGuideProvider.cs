@@ -139,12 +139,12 @@ namespace DVBLinkChannelSync
                                     // The requested programme is found or made for the new request
                                     // before scheduling, and the lambda then marks it for
                                     // scheduling inside UpdateAndSchedule.
-                                    RequestedProgram _requestedProgram =
+                                    RequestedProgram requestedProgramToSchedule =
                                         scheduler.RequestedPrograms.FindOrCreate(request, programContent);
 
                                     request.UpdateAndSchedule(() =>
                                     {
-                                        _requestedProgram.NeedToSchedule();
+                                        requestedProgramToSchedule.NeedToSchedule();
                                     }, scheduler);
                                     // True means the scheduler accepted the update call. It does
                                     // not confirm that no conflict was reported.
@@ -290,11 +290,11 @@ namespace DVBLinkChannelSync
 
             try
             {
-                string[] params1 = epgChannelId.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
-                if (params1.Length == Constants.MCE_EPG_CHANNEL_ID_PARTS && string.Compare(Constants.MCE_EPG_SOURCE_NAME, params1[2], true) == 0)
+                string[] parts = epgChannelId.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == Constants.MCE_EPG_CHANNEL_ID_PARTS && string.Compare(Constants.MCE_EPG_SOURCE_NAME, parts[2], true) == 0)
                 {
-                    providerName = params1[0];
-                    channelName = params1[1];
+                    providerName = parts[0];
+                    channelName = parts[1];
 
                     result = true;
                 }
@@ -395,7 +395,7 @@ namespace DVBLinkChannelSync
         {
             List<long> result = new List<long>();
             List<long> services = new List<long>();
-            DateTime dt = DateTime.Now.ToUniversalTime();
+            DateTime now = DateTime.Now.ToUniversalTime();
             try
             {
                 using (Programs programs = new Programs(_objectStore))
@@ -407,7 +407,7 @@ namespace DVBLinkChannelSync
                         List<ScheduleEntry> entries = program.ScheduleEntries.ToList();
                         foreach (ScheduleEntry entry in entries)
                         {
-                            if (!services.Contains(entry.Service.Id) && entry.EndTime > dt)
+                            if (!services.Contains(entry.Service.Id) && entry.EndTime > now)
                                 services.Add(entry.Service.Id);
                         }
                     }
@@ -615,7 +615,7 @@ namespace DVBLinkChannelSync
         private List<ScheduleEntryInfo> FindEPGDataByKey(Service channelService, string keywords)
         {
             List<ScheduleEntryInfo> entries = new List<ScheduleEntryInfo>();
-            DateTime dt = DateTime.Now.ToUniversalTime();
+            DateTime now = DateTime.Now.ToUniversalTime();
             try
             {
                 using (Programs programs = new Programs(_objectStore))
@@ -624,7 +624,7 @@ namespace DVBLinkChannelSync
                         List<ScheduleEntry> scheduleEntries = program.ScheduleEntries.ToList();
                         foreach (ScheduleEntry entry in scheduleEntries)
                         {
-                            if (entry.Service.Id == channelService.Id && entry.EndTime > dt)
+                            if (entry.Service.Id == channelService.Id && entry.EndTime > now)
                                 entries.Add(CreateScheduleEntryInfo(entry));
                         }
                     }

@@ -868,11 +868,11 @@ namespace DVBLinkChannelSync
 
         public void SubscribeDeviceToWmisLineups(long deviceId)
         {
-            List<long> list;
-            this._database.GetWmisLineups(out list);
-            foreach (long current in list)
+            List<long> lineupIds;
+            this._database.GetWmisLineups(out lineupIds);
+            foreach (long lineupId in lineupIds)
             {
-                this.SubscribeDeviceToLineup(deviceId, current);
+                this.SubscribeDeviceToLineup(deviceId, lineupId);
             }
         }
 

@@ -765,30 +765,30 @@ namespace DVBLinkChannelSync
       }
       else
       {
-        string str = string.Empty;
+        string addedList = string.Empty;
 
         foreach (string name in addedChannels.Keys)
         {
-          str += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, addedChannels[name]);
+          addedList += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, addedChannels[name]);
         }
 
-        string str2 = string.Empty;
+        string deletedList = string.Empty;
 
         foreach (string name in deletedChannels.Keys)
         {
-          str2 += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, deletedChannels[name]);
+          deletedList += string.Format(Localization.GetString(Localization.IDS_DVBLINK_CHANNELS_FOR_TUNER), name, deletedChannels[name]);
         }
 
         resultMsg = string.Empty;
 
-        if (str != string.Empty)
+        if (addedList != string.Empty)
         {
-          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_ADDED_CHANNELS_MSG), str);
+          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_ADDED_CHANNELS_MSG), addedList);
         }
 
-        if (str2 != string.Empty)
+        if (deletedList != string.Empty)
         {
-          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_DELETED_CHANNELS_MSG), str2);
+          resultMsg += string.Format(Localization.GetString(Localization.IDS_DVBLINK_DELETED_CHANNELS_MSG), deletedList);
         }
 
         result = true;
@@ -1113,14 +1113,14 @@ namespace DVBLinkChannelSync
           Localization.GetString(Localization.IDS_DVBLINK_DETECTED_CHANGES_MSG),
           string.Empty, buttons,
           Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true, null,
-          delegate(DialogResult dialogResult2) { return; });
-        string ignore;
+          delegate(DialogResult result) { return; });
+        string resultMsg;
 
         switch (dialogResult)
         {
           case Constants.YES_BUTTON_ID:
-            SynchronizeChannels(out ignore);
-            MediaCenterEnvironment.Dialog(ignore, "",
+            SynchronizeChannels(out resultMsg);
+            MediaCenterEnvironment.Dialog(resultMsg, "",
               DialogButtons.Ok, Constants.DIALOG_VISIBLE_TIMEOUT_SEC, true);
             break;
           case Constants.LATER_BUTTON_ID:
